@@ -1,3 +1,4 @@
+using System.IO;
 using DayZLink.Configuration;
 using DayZLink.DayZ;
 using DayZLink.Models;

@@ -9,6 +9,6 @@ public enum ModStatus
 {
     Missing,
     NeedsUpdate,
-    Downloading,
+    Queued,
     Ready
 }

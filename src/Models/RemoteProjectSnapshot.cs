@@ -1,0 +1,6 @@
+namespace DayZLink.Models;
+
+public sealed record RemoteProjectSnapshot(
+    ServerStatusState ServerStatus,
+    LauncherUpdateState Update,
+    IReadOnlyList<ProjectNewsItem> News);

@@ -136,16 +136,30 @@ public partial class MainWindow : System.Windows.Window
             if (!IsInternalUri(args.Uri))
             {
                 args.Cancel = true;
-                OpenExternal(args.Uri);
+                try
+                {
+                    OpenExternal(args.Uri);
+                }
+                catch (System.Exception exception)
+                {
+                    Send("error", new { message = exception.Message });
+                }
             }
         };
 
-        // The WebView never opens popups; every new-window request goes to OpenExternal, which
-        // throws for anything that is not https.
+        // The WebView never opens popups; every new-window request goes to OpenExternal, and a link
+        // that it refuses (anything that is not https) reaches the page as "error".
         core.NewWindowRequested += (_, args) =>
         {
             args.Handled = true;
-            OpenExternal(args.Uri);
+            try
+            {
+                OpenExternal(args.Uri);
+            }
+            catch (System.Exception exception)
+            {
+                Send("error", new { message = exception.Message });
+            }
         };
     }
 

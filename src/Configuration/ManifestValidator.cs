@@ -78,7 +78,7 @@ public static partial class ManifestValidator
                 throw new InvalidDataException("Некорректное название локального мода.");
             }
 
-            var segments = mod.RelativePath.Split(
+            var segments = (mod.RelativePath ?? string.Empty).Split(
                 [Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar],
                 StringSplitOptions.RemoveEmptyEntries);
             // Only relative paths with real segments pass. The colon check also rejects

@@ -188,7 +188,11 @@ public sealed class DayZSessionMonitor(DateTimeOffset launchedAt, TimeSpan timeo
             }
 
             stream.Position = position;
-            using StreamReader reader = new(stream, Encoding.UTF8, true, 4096, true);
+            byte[] appended = new byte[stream.Length - position];
+            stream.ReadExactly(appended);
+            // A line the game is still writing has no line break yet; it is read on a later poll.
+            int complete = Array.LastIndexOf(appended, (byte)'\n') + 1;
+            using StreamReader reader = new(new MemoryStream(appended, 0, complete), Encoding.UTF8, true);
             while (reader.ReadLine() is { } line)
             {
                 DayZSessionStatus? status = ParseLine(line);
@@ -202,7 +206,7 @@ public sealed class DayZSessionMonitor(DateTimeOffset launchedAt, TimeSpan timeo
                 }
             }
 
-            _filePositions[path] = stream.Position;
+            _filePositions[path] = position + complete;
         }
         catch (IOException)
         {

@@ -93,11 +93,11 @@ public sealed class SteamLocator
     {
         return Process
             .GetProcessesByName("steam")
-            .Any(process =>
+            .Count(process =>
             {
                 process.Dispose();
                 return true;
-            });
+            }) > 0;
     }
 
     /// <summary>

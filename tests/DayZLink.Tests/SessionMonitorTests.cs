@@ -20,6 +20,20 @@ public sealed class SessionMonitorTests
             DayZSessionStatus.ClientLoading, DayZSessionStatus.WorldLoading,
             DayZSessionStatus.PlayerSynchronizing, DayZSessionStatus.PlayerReady
         ], published);
+
+        // The game is midway through the marker line at the first poll, which runs before
+        // WatchAsync first yields; the line is finished before the next poll.
+        using var sandbox = new Sandbox();
+        var log = Path.Combine(sandbox.DataHome, "DayZ", "script_2026-12-13_12-00-00.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(log)!);
+        File.WriteAllText(log, "[DAYZLINK] PLAY");
+        var monitor = new DayZSessionMonitor(DateTimeOffset.Now, TimeSpan.FromSeconds(10));
+        var split = new List<DayZSessionStatus>();
+        monitor.StatusChanged += (_, status) => split.Add(status);
+        var watch = monitor.WatchAsync(Environment.ProcessId, CancellationToken.None);
+        File.AppendAllText(log, "ER_READY\n");
+        await watch;
+        Assert.Equal([DayZSessionStatus.PlayerReady], split);
     }
 
     [Fact]

@@ -136,31 +136,30 @@ public partial class MainWindow : System.Windows.Window
             if (!IsInternalUri(args.Uri))
             {
                 args.Cancel = true;
-                try
-                {
-                    OpenExternal(args.Uri);
-                }
-                catch (System.Exception exception)
-                {
-                    Send("error", new { message = exception.Message });
-                }
+                OpenExternalOrReport(args.Uri);
             }
         };
 
-        // The WebView never opens popups; every new-window request goes to OpenExternal, and a link
-        // that it refuses (anything that is not https) reaches the page as "error".
+        // The WebView never opens popups; every new-window request goes to OpenExternal.
         core.NewWindowRequested += (_, args) =>
         {
             args.Handled = true;
+            OpenExternalOrReport(args.Uri);
+        };
+
+        // These handlers run outside the message bridge, so a link that OpenExternal refuses
+        // (anything that is not https) is reported to the page here instead of crashing the window.
+        void OpenExternalOrReport(string uri)
+        {
             try
             {
-                OpenExternal(args.Uri);
+                OpenExternal(uri);
             }
             catch (System.Exception exception)
             {
                 Send("error", new { message = exception.Message });
             }
-        };
+        }
     }
 
     /// <summary>

@@ -66,7 +66,8 @@ public sealed class LauncherController : IDisposable
                         "DayZ_x64.exe")),
                     SteamPath = _install?.SteamRoot,
                     DayZPath = _install?.GameDirectory
-                }
+                },
+                Install = _install
             };
             return _state;
         }
@@ -81,9 +82,9 @@ public sealed class LauncherController : IDisposable
         // Play never uses cached state; installs, mods and a mandatory update are rechecked right
         // before launch.
         var state = await RefreshAsync(cancellationToken);
-        // Reads the field set by the refresh above; another refresh finishing in between could
-        // replace it.
-        if (_install is null)
+        // Uses the install found by the refresh above, so another refresh finishing in between
+        // can't replace it.
+        if (state.Install is null)
         {
             throw new InvalidOperationException("Steam или DayZ не найдены на компьютере.");
         }
@@ -102,7 +103,7 @@ public sealed class LauncherController : IDisposable
         var launcher = new DayZProcessLauncher(_workshopService, _baseDirectory);
         // Disposing releases only the handle; the started game keeps running after this method
         // returns.
-        using var process = launcher.Launch(_install, state.Manifest, state.Mods);
+        using var process = launcher.Launch(state.Install, state.Manifest, state.Mods);
         return new LaunchResult(process.Id, state.Manifest, state.News);
     }
 
@@ -124,11 +125,11 @@ public sealed class LauncherController : IDisposable
     public async Task RequestModSyncAsync(CancellationToken cancellationToken = default)
     {
         var state = await RefreshAsync(cancellationToken);
-        if (_install is null)
+        if (state.Install is null)
         {
             throw new InvalidOperationException("Steam или DayZ не найдены на компьютере.");
         }
-        _workshopService.RequestSteamSync(_install, state.Mods);
+        _workshopService.RequestSteamSync(state.Install, state.Mods);
     }
 
     public void OpenWorkshopItem(string workshopId) => _workshopService.OpenWorkshopItem(workshopId);

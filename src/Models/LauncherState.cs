@@ -1,3 +1,6 @@
+using System.Text.Json.Serialization;
+using DayZLink.Steam;
+
 namespace DayZLink.Models;
 
 /// <summary>
@@ -12,4 +15,9 @@ public sealed class LauncherState
     public required LauncherUpdateState Update { get; init; }
     public required IReadOnlyList<ProjectNewsItem> News { get; init; }
     public required EnvironmentState Environment { get; init; }
+    /// <summary>
+    /// The install this refresh found, kept with the mods inspected in it; not sent to the page.
+    /// </summary>
+    [JsonIgnore]
+    public SteamInstallInfo? Install { get; init; }
 }

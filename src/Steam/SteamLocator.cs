@@ -20,7 +20,7 @@ public sealed class SteamInstallInfo
 public sealed class SteamLocator
 {
     /// <summary>
-    /// Steam app id of the game; the manifest names below use the same number.
+    /// Steam app id of the game; it also names the app and workshop manifests.
     /// </summary>
     private const string DayZAppId = "221100";
 
@@ -40,7 +40,7 @@ public sealed class SteamLocator
 
             foreach (var library in FindLibraryRoots(root))
             {
-                var manifest = Path.Combine(library, "steamapps", "appmanifest_221100.acf");
+                var manifest = Path.Combine(library, "steamapps", $"appmanifest_{DayZAppId}.acf");
                 if (!File.Exists(manifest))
                 {
                     continue;
@@ -73,7 +73,7 @@ public sealed class SteamLocator
                             library,
                             "steamapps",
                             "workshop",
-                            "appworkshop_221100.acf")
+                            $"appworkshop_{DayZAppId}.acf")
                     };
                 }
                 catch (System.Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)

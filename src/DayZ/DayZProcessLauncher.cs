@@ -32,13 +32,13 @@ public sealed class DayZProcessLauncher
             throw new InvalidOperationException("DayZ уже запущен. Закройте игру перед новым подключением.");
         }
 
-        var requiredIds = manifest.Mods.Where(mod => mod.Required).ToArray();
+        var requiredMods = manifest.Mods.Where(mod => mod.Required).ToArray();
         // ToDictionary throws on a duplicate WorkshopId, so the mod state list must hold each id
         // only once.
         var statesById = mods.ToDictionary(mod => mod.WorkshopId, StringComparer.Ordinal);
         // A required mod with no state entry counts as not ready, as does one in any status other
         // than Ready.
-        var notReady = requiredIds
+        var notReady = requiredMods
             .Where(mod => !statesById.TryGetValue(mod.WorkshopId, out var state) || state.Status != ModStatus.Ready)
             .Select(mod => mod.Name)
             .ToArray();
